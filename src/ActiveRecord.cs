@@ -25,7 +25,7 @@ namespace Mailing
 
         public ActiveRecord()
         {
-            SQLCon = new System.Data.SqlClient.SqlConnection("Data Source = db.example; Initial Catalog = maildb; user id = YOUR_DB_USER; password = YOUR_DB_PASSWORD;");
+            SQLCon = new System.Data.SqlClient.SqlConnection(System.Configuration.ConfigurationManager.ConnectionStrings["maildb"].ConnectionString);
         }
 
         public Int32 last_id

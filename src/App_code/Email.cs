@@ -120,9 +120,9 @@ namespace Mailing.App_code
             // A new Random per call is seeded from the clock, so calls made very close together
             // can return the same start index.
             Random _random = new Random();
-            // The upper bound of Next is exclusive. With 3 accounts this returns 0 or 1, and the
+            // The upper bound of Next is exclusive, so any account can be the start, and the
             // rotation in SendingEmail then moves on from that index.
-            int Tindex = _random.Next(0, Config.EmailAccount_Number() - 1);
+            int Tindex = _random.Next(0, Config.EmailAccount_Number());
             return Tindex;
         }
         //********************************************************************************
@@ -693,7 +693,7 @@ namespace Mailing.App_code
                     string Body = string.Format(
                         "Bonjour <br> "
                         + "Suite au changement du Nom de Domaine de notre Serveur, merci de trouver ci-dessous les nouvelles adresses:<br> "
-                        + "<a href=\"{0}\">Lien Qualipro <\u0007><br>"
+                        + "<a href=\"{0}\">Lien Qualipro </a><br>"
                         + "<a href=\"{1}\">Lien SuperDI</a><br>"
                         + "Nous Restons à votre disposition pour toute demande d'information.<br>"
                         + "Cordialmenet.<br><br> "

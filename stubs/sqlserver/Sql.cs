@@ -23,6 +23,8 @@ public class SqlError : Exception
 public class Catalogs
 {
     const string Prelude = @"CREATE TABLE standin_procedures(name text PRIMARY KEY, body text);
+CREATE FUNCTION standin_identity() RETURNS bigint LANGUAGE plpgsql AS
+  'BEGIN RETURN lastval(); EXCEPTION WHEN object_not_in_prerequisite_state THEN RETURN NULL; END';
 CREATE OPERATOR + (LEFTARG = text, RIGHTARG = text, FUNCTION = textcat);
 UPDATE pg_cast SET castcontext = 'i' WHERE castsource = 'int4'::regtype AND casttarget = 'bool'::regtype;";
     readonly string server;
@@ -45,7 +47,7 @@ UPDATE pg_cast SET castcontext = 'i' WHERE castsource = 'int4'::regtype AND cast
             var cmd = new NpgsqlCommand("SELECT coalesce(shobj_description(oid, 'pg_database'), '') FROM pg_database WHERE datname = $1", admin);
             cmd.Parameters.Add(new NpgsqlParameter { Value = db });
             var found = (string)cmd.ExecuteScalar();
-            if (found != null && (schema == null || found == StableStamp(schema)))
+            if (found != null && (schema == null || found == StableStamp(Prelude + schema)))
                 return;
             new NpgsqlCommand($"DROP DATABASE IF EXISTS \"{db}\" WITH (FORCE)", admin).ExecuteNonQuery();
             new NpgsqlCommand($"CREATE DATABASE \"{db}\"", admin).ExecuteNonQuery();
@@ -56,7 +58,7 @@ UPDATE pg_cast SET castcontext = 'i' WHERE castsource = 'int4'::regtype AND cast
             var executor = new Executor(conn);
             foreach (var batch in Regex.Split(schema, @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
                 executor.Batch(batch, new Dictionary<string, NpgsqlParameter>());
-            new NpgsqlCommand($"COMMENT ON DATABASE \"{db}\" IS '{StableStamp(schema)}'", admin).ExecuteNonQuery();
+            new NpgsqlCommand($"COMMENT ON DATABASE \"{db}\" IS '{StableStamp(Prelude + schema)}'", admin).ExecuteNonQuery();
         }
     }
 
@@ -166,7 +168,7 @@ public class Executor
         s = Regex.Replace(s, @"\[([^\]]+)\]", n => "\"" + n.Groups[1].Value.ToLower() + "\"");
         s = Regex.Replace(s, @"(\w)#", "$1_");
         s = Regex.Replace(s, @"\bisnull\s*\(", "coalesce(", I);
-        s = Regex.Replace(s, @"@@identity\b", "lastval()", I);
+        s = Regex.Replace(s, @"@@identity\b", "standin_identity()", I);
         s = Regex.Replace(s, @"\bdbo\.", "", I);
         s = Regex.Replace(s, @"\bgetdate\s*\(\s*\)", "localtimestamp", I);
         s = Regex.Replace(s, @"\bnewid\s*\(\s*\)", "gen_random_uuid()", I);
