@@ -43,11 +43,12 @@ UPDATE pg_cast SET castcontext = 'i' WHERE castsource = 'int4'::regtype AND cast
     {
         lock (this)
         {
+            var stamp = schema == null ? null : StableStamp(Prelude + schema);
             using var admin = Open("postgres");
             var cmd = new NpgsqlCommand("SELECT coalesce(shobj_description(oid, 'pg_database'), '') FROM pg_database WHERE datname = $1", admin);
             cmd.Parameters.Add(new NpgsqlParameter { Value = db });
             var found = (string)cmd.ExecuteScalar();
-            if (found != null && (schema == null || found == StableStamp(Prelude + schema)))
+            if (found != null && (schema == null || found == stamp))
                 return;
             new NpgsqlCommand($"DROP DATABASE IF EXISTS \"{db}\" WITH (FORCE)", admin).ExecuteNonQuery();
             new NpgsqlCommand($"CREATE DATABASE \"{db}\"", admin).ExecuteNonQuery();
@@ -58,7 +59,7 @@ UPDATE pg_cast SET castcontext = 'i' WHERE castsource = 'int4'::regtype AND cast
             var executor = new Executor(conn);
             foreach (var batch in Regex.Split(schema, @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
                 executor.Batch(batch, new Dictionary<string, NpgsqlParameter>());
-            new NpgsqlCommand($"COMMENT ON DATABASE \"{db}\" IS '{StableStamp(Prelude + schema)}'", admin).ExecuteNonQuery();
+            new NpgsqlCommand($"COMMENT ON DATABASE \"{db}\" IS '{stamp}'", admin).ExecuteNonQuery();
         }
     }
 
@@ -94,8 +95,9 @@ public class Executor
             masked = $"CREATE OR REPLACE FUNCTION {m.Groups[1].Value}({args}) RETURNS {m.Groups[3].Value} LANGUAGE sql AS $standin$ SELECT {body} $standin$";
         }
         m = Regex.Match(masked, @"^(?:exec(?:ute)?\s+)?(?:dbo\.)?(\w+)\s*;?$", I);
-        if (m.Success && Procedure(m.Groups[1].Value) != null)
-            return Call(m.Groups[1].Value, prms);
+        var procedure = m.Success ? Procedure(m.Groups[1].Value) : null;
+        if (procedure != null)
+            return Batch(procedure, prms);
         foreach (var statement in masked.Split(';'))
         {
             if (statement.Trim().Length == 0)
