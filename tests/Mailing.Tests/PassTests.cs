@@ -122,13 +122,20 @@ namespace Mailing.Tests
             Support.Reset("tab_enquete_sent");
             Support.Sql("maildb", "insert into tab_enquete_sent(email,sujet,corps) values ('s@client.example','Logo','<p>x</p>')");
             var folder = Support.Folder("<EmailConfig>" + Support.Account("compte", "1") + "</EmailConfig>");
-            File.Copy(Path.Combine(Support.Home, "App_Data", "logo.png"), Path.Combine(folder, "App_Data", "logo.png"));
+            // The images that ship in App_Data: the one usp_get_logo names and GetLogo's default.
+            foreach (var image in Directory.GetFiles(Path.Combine(Support.Home, "App_Data")).Where(f => !f.EndsWith(".xml")))
+                File.Copy(image, Path.Combine(folder, "App_Data", Path.GetFileName(image)));
             Email.BulkSurvey_From_DB(1, true);
-            var mail = Support.Mails().Single();
-            var id = System.Text.RegularExpressions.Regex.Match(mail, "src=(?:3D)?'cid:([^']+)'").Groups[1].Value;
-            Assert.NotEmpty(id);
-            Assert.Contains("content-id: <" + id + ">", mail.ToLower());
-            Assert.Contains("image/jpeg", mail);
+            // icon 0, as alerts send: usp_get_logo is not read there, so GetLogo's default file is used.
+            Assert.Equal("Email sent", Email.SendingEmail("dba@client.example", "Alerte", "<p>x</p>", "", 0, true));
+            Assert.Equal(2, Support.Mails().Length);
+            foreach (var mail in Support.Mails())
+            {
+                var id = System.Text.RegularExpressions.Regex.Match(mail, "src=(?:3D)?'cid:([^']+)'").Groups[1].Value;
+                Assert.NotEmpty(id);
+                Assert.Contains("content-id: <" + id + ">", mail.ToLower());
+                Assert.Contains("image/jpeg", mail);
+            }
         }
     }
 }
