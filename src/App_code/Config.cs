@@ -104,9 +104,9 @@ public class Config {
                 // that has already been disposed; its tables are still readable afterwards.
                 using (DataSet dataSet = new DataSet()) {
                     try {
-                        System.Xml.XmlReader objXmlReader;
-                        objXmlReader = System.Xml.XmlReader.Create(path,new System.Xml.XmlReaderSettings());
-                        dataSet.ReadXml(objXmlReader);
+                        using (System.Xml.XmlReader objXmlReader = System.Xml.XmlReader.Create(path,new System.Xml.XmlReaderSettings())) {
+                            dataSet.ReadXml(objXmlReader);
+                        }
                         return dataSet;
                     }
 

@@ -69,19 +69,20 @@ namespace Mailing.App_code {
         /// </summary>
         public static void UpdatefromOtherEmail(int id,int iconnect) {
             try {
-                SqlConnection connection = new SqlConnection(ConfigurationManager.ConnectionStrings[iconnect].ConnectionString);
-                connection.Open();
-                SqlCommand myCommand = new SqlCommand("update  tab_mails_to_send_drabenia set sent=1,datesent=@datesent where id=@id",connection);
-                myCommand.CommandType = CommandType.Text;
-                myCommand.Parameters.AddWithValue("@datesent", System.DateTime.Now);
-                myCommand.Parameters.AddWithValue("@id", id);
-                int affect = myCommand.ExecuteNonQuery();
-                string db = ConfigurationManager.ConnectionStrings[iconnect].Name;
-                string mystr = "{0} update  tab_mails_to_send_drabenia set sent=1 where id={1}, affected row(s):{2}";
-                log.Info(string.Format(mystr,db,id,affect));
+                using (SqlConnection connection = new SqlConnection(ConfigurationManager.ConnectionStrings[iconnect].ConnectionString)) {
+                    connection.Open();
+                    SqlCommand myCommand = new SqlCommand("update  tab_mails_to_send_drabenia set sent=1,datesent=@datesent where id=@id",connection);
+                    myCommand.CommandType = CommandType.Text;
+                    myCommand.Parameters.AddWithValue("@datesent", System.DateTime.Now);
+                    myCommand.Parameters.AddWithValue("@id", id);
+                    int affect = myCommand.ExecuteNonQuery();
+                    string db = ConfigurationManager.ConnectionStrings[iconnect].Name;
+                    string mystr = "{0} update  tab_mails_to_send_drabenia set sent=1 where id={1}, affected row(s):{2}";
+                    log.Info(string.Format(mystr,db,id,affect));
 
-                myCommand.Dispose();
-                connection.Close();
+                    myCommand.Dispose();
+                    connection.Close();
+                }
             }
             catch (Exception ex) {
                 // The catch reads the connection string name again. If iconnect itself was out of
@@ -93,17 +94,18 @@ namespace Mailing.App_code {
 
         public static void UpdatefromSurveys(int id,int iconnect) {
             try {
-                SqlConnection connection = new SqlConnection(ConfigurationManager.ConnectionStrings[iconnect].ConnectionString);
-                connection.Open();
-                SqlCommand myCommand = new SqlCommand("update  tab_enquete_sent set result=1 where id=@id",connection);
-                myCommand.CommandType = CommandType.Text;
-                myCommand.Parameters.AddWithValue("@id", id);
-                int affect = myCommand.ExecuteNonQuery();
-                string db = ConfigurationManager.ConnectionStrings[iconnect].Name;
-                string mystr = "{0} update  tab_enquete_sent set result=1 where id={1}, affected row(s):{2}";
-                log.Info(string.Format(mystr,db,id,affect));
-                myCommand.Dispose();
-                connection.Close();
+                using (SqlConnection connection = new SqlConnection(ConfigurationManager.ConnectionStrings[iconnect].ConnectionString)) {
+                    connection.Open();
+                    SqlCommand myCommand = new SqlCommand("update  tab_enquete_sent set result=1 where id=@id",connection);
+                    myCommand.CommandType = CommandType.Text;
+                    myCommand.Parameters.AddWithValue("@id", id);
+                    int affect = myCommand.ExecuteNonQuery();
+                    string db = ConfigurationManager.ConnectionStrings[iconnect].Name;
+                    string mystr = "{0} update  tab_enquete_sent set result=1 where id={1}, affected row(s):{2}";
+                    log.Info(string.Format(mystr,db,id,affect));
+                    myCommand.Dispose();
+                    connection.Close();
+                }
             }
             catch (Exception ex) {
                 string db = ConfigurationManager.ConnectionStrings[iconnect].Name;
@@ -113,17 +115,18 @@ namespace Mailing.App_code {
 
         public static void UpdatefromInvitations(int id,int iconnect) {
             try {
-                SqlConnection connection = new SqlConnection(ConfigurationManager.ConnectionStrings[iconnect].ConnectionString);
-                connection.Open();
-                SqlCommand myCommand = new SqlCommand("update  tab_invitations set sent=1 where id=@id",connection);
-                myCommand.CommandType = CommandType.Text;
-                myCommand.Parameters.AddWithValue("@id", id);
-                int affect = myCommand.ExecuteNonQuery();
-                string db = ConfigurationManager.ConnectionStrings[iconnect].Name;
-                string mystr = "{0} update  tab_invitations set sent=1 where id={1}, affected row(s):{2}";
-                log.Info(string.Format(mystr,db,id,affect));
-                myCommand.Dispose();
-                connection.Close();
+                using (SqlConnection connection = new SqlConnection(ConfigurationManager.ConnectionStrings[iconnect].ConnectionString)) {
+                    connection.Open();
+                    SqlCommand myCommand = new SqlCommand("update  tab_invitations set sent=1 where id=@id",connection);
+                    myCommand.CommandType = CommandType.Text;
+                    myCommand.Parameters.AddWithValue("@id", id);
+                    int affect = myCommand.ExecuteNonQuery();
+                    string db = ConfigurationManager.ConnectionStrings[iconnect].Name;
+                    string mystr = "{0} update  tab_invitations set sent=1 where id={1}, affected row(s):{2}";
+                    log.Info(string.Format(mystr,db,id,affect));
+                    myCommand.Dispose();
+                    connection.Close();
+                }
             }
             catch (Exception ex) {
                 string db = ConfigurationManager.ConnectionStrings[iconnect].Name;
@@ -138,20 +141,21 @@ namespace Mailing.App_code {
         public static void UpdateInvitationWithoutEmail(string Nreunion,string MatPres,string Destination,int iconnect) {
             string SqlCmd = "";
             try {
-                SqlConnection connection = new SqlConnection(ConfigurationManager.ConnectionStrings[iconnect].ConnectionString);
-                connection.Open();
-                SqlCmd = "insert into tab_ReunionMissingEmail(NR,mat,sent,datesent,destination) values(@nr,@mat,1,getdate(),@destination)";
-                SqlCommand myCommand = new SqlCommand(SqlCmd,connection);
-                myCommand.CommandType = CommandType.Text;
-                myCommand.Parameters.AddWithValue("@nr", (object)Nreunion ?? DBNull.Value);
-                myCommand.Parameters.AddWithValue("@mat", (object)MatPres ?? DBNull.Value);
-                myCommand.Parameters.AddWithValue("@destination", (object)Destination ?? DBNull.Value);
-                int affect = myCommand.ExecuteNonQuery();
-                string db = ConfigurationManager.ConnectionStrings[iconnect].Name;
-                string mystr = "{0} insert into tab_ReunionMissingEmail(NR,mat,sent,datesent) values({1},{3}: affectedrow {2}";
-                log.Info(string.Format(mystr,db,Nreunion,affect,MatPres));
-                myCommand.Dispose();
-                connection.Close();
+                using (SqlConnection connection = new SqlConnection(ConfigurationManager.ConnectionStrings[iconnect].ConnectionString)) {
+                    connection.Open();
+                    SqlCmd = "insert into tab_ReunionMissingEmail(NR,mat,sent,datesent,destination) values(@nr,@mat,1,getdate(),@destination)";
+                    SqlCommand myCommand = new SqlCommand(SqlCmd,connection);
+                    myCommand.CommandType = CommandType.Text;
+                    myCommand.Parameters.AddWithValue("@nr", (object)Nreunion ?? DBNull.Value);
+                    myCommand.Parameters.AddWithValue("@mat", (object)MatPres ?? DBNull.Value);
+                    myCommand.Parameters.AddWithValue("@destination", (object)Destination ?? DBNull.Value);
+                    int affect = myCommand.ExecuteNonQuery();
+                    string db = ConfigurationManager.ConnectionStrings[iconnect].Name;
+                    string mystr = "{0} insert into tab_ReunionMissingEmail(NR,mat,sent,datesent) values({1},{3}: affectedrow {2}";
+                    log.Info(string.Format(mystr,db,Nreunion,affect,MatPres));
+                    myCommand.Dispose();
+                    connection.Close();
+                }
             }
             catch (Exception ex) {
                 string db = ConfigurationManager.ConnectionStrings[iconnect].Name;
@@ -166,17 +170,18 @@ namespace Mailing.App_code {
         /// </summary>
         public static void DeletefromMailhisto(int id,int iconnect) {
             try {
-                SqlConnection connection = new SqlConnection(ConfigurationManager.ConnectionStrings[iconnect].ConnectionString);
-                connection.Open();
-                SqlCommand myCommand = new SqlCommand("delete from mail_histo where idmailhisto=@id",connection);
-                myCommand.CommandType = CommandType.Text;
-                myCommand.Parameters.AddWithValue("@id", id);
-                int affect = myCommand.ExecuteNonQuery();
-                string db = ConfigurationManager.ConnectionStrings[iconnect].Name;
-                string mystr = "{0}update utilisateur set emailsent=1 where id== {1} . Affected Record(s) :{2}";
-                log.Info(string.Format(mystr,db,id,affect));
-                myCommand.Dispose();
-                connection.Close();
+                using (SqlConnection connection = new SqlConnection(ConfigurationManager.ConnectionStrings[iconnect].ConnectionString)) {
+                    connection.Open();
+                    SqlCommand myCommand = new SqlCommand("delete from mail_histo where idmailhisto=@id",connection);
+                    myCommand.CommandType = CommandType.Text;
+                    myCommand.Parameters.AddWithValue("@id", id);
+                    int affect = myCommand.ExecuteNonQuery();
+                    string db = ConfigurationManager.ConnectionStrings[iconnect].Name;
+                    string mystr = "{0}update utilisateur set emailsent=1 where id== {1} . Affected Record(s) :{2}";
+                    log.Info(string.Format(mystr,db,id,affect));
+                    myCommand.Dispose();
+                    connection.Close();
+                }
             }
             catch (Exception ex) {
                 string db = ConfigurationManager.ConnectionStrings[iconnect].Name;
@@ -187,18 +192,19 @@ namespace Mailing.App_code {
         public static void UpdateAlertDb(int Id) {
             string SqlCmd = "";
             try {
-                SqlConnection connection = new SqlConnection(ConfigurationManager.ConnectionStrings["monitoring"].ConnectionString);
-                connection.Open();
-                SqlCmd = "update monitoring_alertes set sent=1 where Id=@Id";
-                SqlCommand myCommand = new SqlCommand(SqlCmd,connection);
-                myCommand.CommandType = CommandType.Text;
-                myCommand.Parameters.AddWithValue("@Id", Id);
-                int affect = myCommand.ExecuteNonQuery();
-                string db = ConfigurationManager.ConnectionStrings["monitoring"].Name;
-                string mystr = "{0} update monitoring_alertes set sent=1 where Id={1}, affectedrow {2}";
-                log.Info(string.Format(mystr,db,Id,affect));
-                myCommand.Dispose();
-                connection.Close();
+                using (SqlConnection connection = new SqlConnection(ConfigurationManager.ConnectionStrings["monitoring"].ConnectionString)) {
+                    connection.Open();
+                    SqlCmd = "update monitoring_alertes set sent=1 where Id=@Id";
+                    SqlCommand myCommand = new SqlCommand(SqlCmd,connection);
+                    myCommand.CommandType = CommandType.Text;
+                    myCommand.Parameters.AddWithValue("@Id", Id);
+                    int affect = myCommand.ExecuteNonQuery();
+                    string db = ConfigurationManager.ConnectionStrings["monitoring"].Name;
+                    string mystr = "{0} update monitoring_alertes set sent=1 where Id={1}, affectedrow {2}";
+                    log.Info(string.Format(mystr,db,Id,affect));
+                    myCommand.Dispose();
+                    connection.Close();
+                }
             }
             catch (Exception ex) {
                 string db = ConfigurationManager.ConnectionStrings["monitoring"].Name;
@@ -215,9 +221,9 @@ namespace Mailing.App_code {
         /// </summary>
         public static System.Data.DataTable GetInvitationsWithoutEmails_Historique(int iconnect) {
             try {
-                // The STRING_AGG separator closes the row, so the last entry gets no closing cells
-                // before the fixed '</table>'.
-                return GetdataFromDb("with cte as( select e2.nompre[nom_decle],e2.adresse_mail[mail_declencheur], e.mat,e.nompre, row_number() over(partition by e.mat order by e.mat)R# from PresentR p inner  join employe e on p.mat = e.mat     inner  join reunion r on p.nreunion = r.nreunion inner join employe e2 on r.matdecl = e2.mat left outer join tab_ReunionMissingEmail t on p.nreunion = t.nr and p.mat = t.mat  and t.sent = 1 where isnull(e.adresse_mail, '') not like '%@%' and e2.adresse_mail like '%@%'  and t.nr is null group by e2.nompre,e2.adresse_mail,e.mat,e.nompre)  select[nom_decle],mail_declencheur,  '<table border=1 bordercolor=\"silver\" cellspacing=0 style=\"font - size: 12px;\"><tr bgcolor=\"silver\"> <th>Matricule</th><th>  Nom Prénom</th></tr> ' +STRING_AGG(' <tr><td> ' + mat + ' </td><td> ' + nompre, ' </td ></tr> ') +' </table>' [invites]   from cte where r#=1  group by [nom_decle],mail_declencheur",iconnect);
+                // The STRING_AGG separator closes each row but the last, which is closed before the
+                // fixed '</table>'.
+                return GetdataFromDb("with cte as( select e2.nompre[nom_decle],e2.adresse_mail[mail_declencheur], e.mat,e.nompre, row_number() over(partition by e.mat order by e.mat)R# from PresentR p inner  join employe e on p.mat = e.mat     inner  join reunion r on p.nreunion = r.nreunion inner join employe e2 on r.matdecl = e2.mat left outer join tab_ReunionMissingEmail t on p.nreunion = t.nr and p.mat = t.mat  and t.sent = 1 where isnull(e.adresse_mail, '') not like '%@%' and e2.adresse_mail like '%@%'  and t.nr is null group by e2.nompre,e2.adresse_mail,e.mat,e.nompre)  select[nom_decle],mail_declencheur,  '<table border=1 bordercolor=\"silver\" cellspacing=0 style=\"font - size: 12px;\"><tr bgcolor=\"silver\"> <th>Matricule</th><th>  Nom Prénom</th></tr> ' +STRING_AGG(' <tr><td> ' + mat + ' </td><td> ' + nompre, ' </td ></tr> ') +' </td ></tr> </table>' [invites]   from cte where r#=1  group by [nom_decle],mail_declencheur",iconnect);
             }
             catch (Exception ex) {
                 string db = ConfigurationManager.ConnectionStrings[iconnect].Name;
@@ -251,9 +257,9 @@ namespace Mailing.App_code {
         /// </summary>
         public static System.Data.DataTable GetdataFromDatabase(string Proc,int iconnect,string Str = "") {
             // Because & and | are evaluated before && and ||, this reads as (index string not null
-            // and not empty) || (Str not null && named string not empty). With Str empty, the
-            // indexer for "" returns null, and the member access on it throws.
-            if (ConfigurationManager.ConnectionStrings[iconnect].ConnectionString!=null & ConfigurationManager.ConnectionStrings[iconnect].ConnectionString!="" || Str!=null && ConfigurationManager.ConnectionStrings[Str].ConnectionString!="" & ConfigurationManager.ConnectionStrings[Str].ConnectionString!="") {
+            // and not empty) || (Str not empty && named string not empty). With Str empty, the
+            // named string is not looked up.
+            if (ConfigurationManager.ConnectionStrings[iconnect].ConnectionString!=null & ConfigurationManager.ConnectionStrings[iconnect].ConnectionString!="" || !string.IsNullOrEmpty(Str) && ConfigurationManager.ConnectionStrings[Str].ConnectionString!="" & ConfigurationManager.ConnectionStrings[Str].ConnectionString!="") {
                 try {
                     SqlConnection connection;
                     if (Str==null | Str=="") {
@@ -261,18 +267,20 @@ namespace Mailing.App_code {
                     } else {
                         connection = new SqlConnection(ConfigurationManager.ConnectionStrings[Str].ConnectionString);
                     }
-                    connection.Open();
-                    SqlCommand myCommand = new SqlCommand(Proc,connection);
-                    myCommand.CommandType = CommandType.StoredProcedure;
-                    SqlDataAdapter myDataAdapter = new SqlDataAdapter(myCommand);
-                    DataSet myDataset = new DataSet();
-                    myDataAdapter.Fill(myDataset);
-                    myCommand.Dispose();
-                    myDataAdapter.Dispose();
-                    connection.Close();
-                    // Only the first result set of the procedure is returned. If the procedure
-                    // returns no result set, Tables[0] throws, and the catch turns that into null.
-                    return myDataset.Tables[0];
+                    using (connection) {
+                        connection.Open();
+                        SqlCommand myCommand = new SqlCommand(Proc,connection);
+                        myCommand.CommandType = CommandType.StoredProcedure;
+                        SqlDataAdapter myDataAdapter = new SqlDataAdapter(myCommand);
+                        DataSet myDataset = new DataSet();
+                        myDataAdapter.Fill(myDataset);
+                        myCommand.Dispose();
+                        myDataAdapter.Dispose();
+                        connection.Close();
+                        // Only the first result set of the procedure is returned. If the procedure
+                        // returns no result set, Tables[0] throws, and the catch turns that into null.
+                        return myDataset.Tables[0];
+                    }
                 }
                 catch (Exception ex) {
                     string db = ConfigurationManager.ConnectionStrings[iconnect].Name;
@@ -291,20 +299,21 @@ namespace Mailing.App_code {
             // gets the exception instead of null.
             if (ConfigurationManager.ConnectionStrings[iconnect].ConnectionString!=null) {
                 try {
-                    SqlConnection connection = new SqlConnection(ConfigurationManager.ConnectionStrings[iconnect].ConnectionString);
+                    using (SqlConnection connection = new SqlConnection(ConfigurationManager.ConnectionStrings[iconnect].ConnectionString)) {
 
-                    connection.Open();
-                    SqlCommand myCommand = new SqlCommand(Script,connection);
-                    myCommand.CommandType = CommandType.Text;
-                    SqlDataAdapter myDataAdapter = new SqlDataAdapter(myCommand);
-                    DataSet myDataset = new DataSet();
-                    myDataAdapter.Fill(myDataset);
-                    myCommand.Dispose();
-                    myDataAdapter.Dispose();
-                    connection.Close();
-                    // Returns only the first result set. Callers have to check for null, which
-                    // covers both a failed query and a missing connection string.
-                    return myDataset.Tables[0];
+                        connection.Open();
+                        SqlCommand myCommand = new SqlCommand(Script,connection);
+                        myCommand.CommandType = CommandType.Text;
+                        SqlDataAdapter myDataAdapter = new SqlDataAdapter(myCommand);
+                        DataSet myDataset = new DataSet();
+                        myDataAdapter.Fill(myDataset);
+                        myCommand.Dispose();
+                        myDataAdapter.Dispose();
+                        connection.Close();
+                        // Returns only the first result set. Callers have to check for null, which
+                        // covers both a failed query and a missing connection string.
+                        return myDataset.Tables[0];
+                    }
                 }
                 catch (Exception ex) {
                     string db = ConfigurationManager.ConnectionStrings[iconnect].Name;

@@ -23,13 +23,13 @@ namespace Mailing.App_code
         //************************************************************
         public static void SendAllMails()
         {
-            // Everything below runs only when the account file exists under the working directory,
-            // so the process must start with App_Data beside it.
+            // Everything below runs only when the account file exists under the working directory
+            // and holds at least one account, so the process must start with App_Data beside it.
             bool isXmlFile = File.Exists(Directory.GetCurrentDirectory() + "/App_Data/EmailConfig.xml");
             //*********************************************************************
             //send mails from Qualipro Cloud Databases
             //*********************************************************************
-            if (isXmlFile)
+            if (isXmlFile && Config.EmailAccount_Number() > 0)
             {
                 // DBnumber() minus one is treated as the count of usable connection strings. Index
                 // 0 is skipped, so a value of 1 or less means no database to poll.
@@ -220,8 +220,8 @@ namespace Mailing.App_code
                                 msg.ReplyToList.Add(new MailAddress(replayto));
                             }
                             msg.Priority = MailPriority.High;
-                            // When both separators are present the comma split wins, because it
-                            // runs second and replaces the semicolon result.
+                            // When both separators are present the semicolon split wins, as in
+                            // Validator.EmailIsValid, so a comma in a display name is kept.
                             if (emailto.Contains(";") || emailto.Contains(","))
                             {
                                 string[] Emails = null;
@@ -229,7 +229,7 @@ namespace Mailing.App_code
                                 {
                                     Emails = emailto.Split(';');
                                 }
-                                if (emailto.Contains(","))
+                                else if (emailto.Contains(","))
                                 {
                                     Emails = emailto.Split(',');
                                 }
@@ -241,10 +241,11 @@ namespace Mailing.App_code
                                 {
                                     foreach (string email in Emails)
                                     {
-                                        // An empty entry, as from a trailing separator, makes
-                                        // To.Add throw. The outer catch then returns the exception
-                                        // text.
-                                        msg.To.Add(email);
+                                        // Each entry is one address, so a comma in its display
+                                        // name is not read as a separator. An empty entry, as from
+                                        // a trailing separator, makes MailAddress throw. The outer
+                                        // catch then returns the exception text.
+                                        msg.To.Add(new MailAddress(email));
                                     }
                                 }
                             }
@@ -294,14 +295,22 @@ namespace Mailing.App_code
                         {
                             // Only the first failed recipient is examined, because both branches
                             // return. A busy or unavailable mailbox gets one more send after 5
-                            // seconds, and any exception from that send is not caught here.
+                            // seconds; a failure of that send is returned as the exception text.
                             for (int i = 0; i < smp.InnerExceptions.Length; i++)
                             {
                                 SmtpStatusCode status = smp.InnerExceptions[i].StatusCode;
                                 if (status == SmtpStatusCode.MailboxBusy || status == SmtpStatusCode.MailboxUnavailable)
                                 {
                                     System.Threading.Thread.Sleep(5000);
-                                    client.Send(msg);
+                                    try
+                                    {
+                                        client.Send(msg);
+                                    }
+                                    catch (Exception exception)
+                                    {
+                                        log.Error(exception.ToString());
+                                        return exception.ToString();
+                                    }
                                     log.Info(ConfigurationManager.ConnectionStrings[icon].Name + " Email Sent:to:" + emailto + " , subject:" + subject + ";Id:" + HeaderId);
                                     return "Email sent";
                                 }

@@ -17,11 +17,10 @@ namespace Mailing.App_code
             doc.LoadHtml(HTMLCode);
             // One line per text node
             StringBuilder sb = new StringBuilder();
-            // SelectNodes returns null when there are no text nodes, which makes this loop throw.
-            // FormatLineBreaks uses SafeSelectNodes to avoid that.
-            foreach (HtmlNode node in doc.DocumentNode.SelectNodes("//text()"))
+            // SafeSelectNodes gives an empty collection when there are no text nodes.
+            foreach (HtmlNode node in doc.DocumentNode.SafeSelectNodes("//text()"))
             {
-                sb.AppendLine(node.InnerText.Trim()); 
+                sb.AppendLine(HtmlEntity.DeEntitize(node.InnerText.Trim())); 
             }
 
             return sb.ToString();
@@ -39,9 +38,9 @@ namespace Mailing.App_code
             foreach (HtmlNode node in doc.DocumentNode.SafeSelectNodes("//comment() | //script | //style | //head"))
                 node.ParentNode.RemoveChild(node);
 
-            // Convert span and label tags to just their inner HTML.
+            // Convert span and label tags to just their inner HTML: their children take their place.
             foreach (HtmlNode node in doc.DocumentNode.SafeSelectNodes("//span | //label"))
-                node.ParentNode.ReplaceChild(HtmlNode.CreateNode(node.InnerHtml), node);
+                node.ParentNode.RemoveChild(node, true);
 
             // Start new lines before and after all block-elements holding text.
             foreach (HtmlNode node in doc.DocumentNode.SafeSelectNodes("//p | //div"))
@@ -59,9 +58,8 @@ namespace Mailing.App_code
             foreach (HtmlNode node in doc.DocumentNode.SafeSelectNodes("//br"))
                 node.ParentNode.ReplaceChild(doc.CreateTextNode("\r\n"), node);
 
-            // InnerText keeps HTML entities as written, so a value like &amp; stays encoded in the
-            // plain-text view.
-            return doc.DocumentNode.InnerText.Trim();
+            // InnerText keeps HTML entities as written, so they are decoded for the plain-text view.
+            return HtmlEntity.DeEntitize(doc.DocumentNode.InnerText.Trim());
         }
 
         static HtmlNodeCollection SafeSelectNodes(this HtmlNode node, string selector)

@@ -33,8 +33,8 @@ namespace Mailing.App_code
             {
                 Emails = emailAddress.Split(';');
             }
-
-            if (emailAddress.Contains(","))
+            // A list split by ";" keeps its commas, which may stand in a display name.
+            else if (emailAddress.Contains(","))
             {
                 Emails = emailAddress.Split(',');
             }

@@ -108,12 +108,25 @@ namespace Mailing.Tests
             Support.Folder("<EmailConfig>" + Support.Account("incomplet", "1", "") + Support.Account("complet", "1") + "</EmailConfig>");
             for (int i = 0; i < 4; i++)
                 Assert.Equal("Email sent", Email.SendingEmail("a@client.example", "Compte", "x"));
+            Assert.Equal("Email sent", Email.SendingEmail("Dupont, Jean <jean@client.example>; b@client.example", "Compte", "x"));
+            Assert.Contains(Support.Mails(), m => m.Replace(" ", "").Contains("X-RcptTo:jean@client.example,b@client.example"));
             Assert.All(Support.Mails(), m => Assert.Contains("X-MailFrom: complet@", m));
             Support.Folder("<EmailConfig>" + Support.Account("incomplet", "1", "") + "</EmailConfig>");
             Assert.Equal("Paramètres Email incorrects", Email.SendingEmail("a@client.example", "Compte", "x"));
             Support.Folder();
             Assert.StartsWith("No Email Account found", Email.SendingEmail("a@client.example", "Compte", "x"));
-            Assert.Equal(4, Support.Mails().Length);
+            Assert.Equal(5, Support.Mails().Length);
+        }
+
+        [Fact]
+        public void A_mailbox_still_busy_on_the_second_try_leaves_its_row_queued_and_the_pass_goes_on()
+        {
+            Support.Reset("tab_enquete_sent", "monitoring_alertes", "mail_histo", "tab_invitations");
+            Support.Folder("<EmailConfig>" + Support.Account("compte", "1").Replace("2525", Support.BusySmtp().ToString()) + "</EmailConfig>");
+            Support.Sql("maildb", "insert into mail_histo(destinataire,sujet,corps,repondrea) values ('a@client.example','Occupé','x','')");
+            Email.SendAllMails();
+            Assert.EndsWith("Last Run.", Support.Logged());
+            Assert.Equal(new object[] { "a@client.example" }, Support.Sql("maildb", "select destinataire from mail_histo"));
         }
 
         [Fact]

@@ -13,6 +13,7 @@ namespace Mailing.Tests
             Assert.True(Validator.EmailIsValid("Jean Dupont <jean.dupont@client.example>"));
             Assert.True(Validator.EmailIsValid("a@client.example; b@client.example"));
             Assert.True(Validator.EmailIsValid("a@client.example,b@client.example"));
+            Assert.True(Validator.EmailIsValid("Dupont, Jean <jean.dupont@client.example>; b@client.example"));
             Assert.False(Validator.EmailIsValid("a@client.example;"));
             Assert.False(Validator.EmailIsValid("a@client.example, pas une adresse"));
             Assert.False(Validator.EmailIsValid(".a@client.example"));
@@ -25,15 +26,15 @@ namespace Mailing.Tests
         public void FormatLineBreaks_keeps_the_text_with_its_line_breaks()
         {
             var text = HtmlTools.FormatLineBreaks(
-                "<head><title>t</title></head><script>x()</script><!-- c --><div><p>Bonjour</p><span>Ligne</span><br>deux\r\nfin &amp; plus</div>");
-            Assert.Equal("Bonjour\r\nLigne\r\ndeux fin &amp; plus", text);
+                "<head><title>t</title></head><script>x()</script><!-- c --><div><p>Bonjour</p><span>Ligne <b>gras</b></span><label></label><br>deux\r\nfin &amp; plus</div>");
+            Assert.Equal("Bonjour\r\nLigne gras\r\ndeux fin & plus", text);
         }
 
         [Fact]
-        public void HtmltoText_gives_one_line_a_text_node_and_fails_without_any()
+        public void HtmltoText_gives_one_line_a_text_node_and_nothing_without_any()
         {
             Assert.Equal("a\r\nb\r\n".Replace("\r\n", Environment.NewLine), HtmlTools.HtmltoText("<p> a </p><p>b</p>"));
-            Assert.Throws<NullReferenceException>(() => HtmlTools.HtmltoText("<br/>"));
+            Assert.Equal("", HtmlTools.HtmltoText("<br/>"));
         }
 
         [Fact]

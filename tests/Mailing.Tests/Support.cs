@@ -4,6 +4,8 @@ using System.Configuration;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using log4net.Appender;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -62,6 +64,30 @@ namespace Mailing.Tests
                 File.WriteAllText(Path.Combine(folder, "App_Data", "EmailConfig.xml"), emailConfig);
             Directory.SetCurrentDirectory(folder);
             return folder;
+        }
+
+        /// An SMTP server on the loopback that answers each recipient "450 mailbox busy"; gives its port.
+        public static int BusySmtp()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new System.Threading.Thread(() =>
+            {
+                while (true)
+                    try
+                    {
+                        using (var client = listener.AcceptTcpClient())
+                        using (var reader = new StreamReader(client.GetStream()))
+                        using (var writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" })
+                        {
+                            writer.WriteLine("220 busy");
+                            for (string line; (line = reader.ReadLine()) != null;)
+                                writer.WriteLine(line.StartsWith("RCPT") ? "450 4.2.1 Mailbox busy" : line.StartsWith("QUIT") ? "221 bye" : "250 ok");
+                        }
+                    }
+                    catch (IOException) { }
+            }) { IsBackground = true }.Start();
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 
         public static string Account(string name, string mailtype, string password = "mailing") =>
