@@ -83,7 +83,7 @@ namespace Mailing
         public ActiveRecord Query(string query, params System.Data.SqlClient.SqlParameter[] parameters)
         {
             if (this.fastMode)
-                this.Open();
+                this.FastOpen();
             System.Data.SqlClient.SqlCommand dCmd = new System.Data.SqlClient.SqlCommand(query, this.SQLCon);
             foreach (System.Data.SqlClient.SqlParameter parameter in parameters)
             {
@@ -97,6 +97,8 @@ namespace Mailing
                 this.dr.Close();
                 this.dr.Dispose();
                 this.Clean();
+                if (this.fastMode)
+                    this.Close();
             }
             return this;
         }
@@ -104,7 +106,7 @@ namespace Mailing
         public ActiveRecord Procedure(string procedure, params System.Data.SqlClient.SqlParameter[] parameters)
         {
             if (this.fastMode)
-                this.Open();
+                this.FastOpen();
             this.query.Append(procedure);
             System.Data.SqlClient.SqlCommand dCmd = new System.Data.SqlClient.SqlCommand(this.query.ToString(), this.SQLCon);
             dCmd.CommandType = CommandType.StoredProcedure;
@@ -121,6 +123,8 @@ namespace Mailing
                 this.dr.Close();
                 this.dr.Dispose();
                 this.Clean();
+                if (this.fastMode)
+                    this.Close();
             }
             return this;
         }
@@ -130,13 +134,13 @@ namespace Mailing
             List<string> ps = new List<string>();
             object res = null;
             if (this.fastMode)
-                this.Open();
+                this.FastOpen();
             this.query.Append("SELECT dbo." + function + "(?)");
             foreach (System.Data.SqlClient.SqlParameter parameter in parameters)
             {
-                ps.Add(parameter.ParameterName);
+                ps.Add("@" + parameter.ParameterName);
             }
-            this.query.Replace("?", "@" + string.Join(",@", ps));
+            this.query.Replace("?", string.Join(",", ps));
             System.Data.SqlClient.SqlCommand dCmd = new System.Data.SqlClient.SqlCommand(this.query.ToString(), this.SQLCon);
             dCmd.CommandType = CommandType.Text;
             foreach (System.Data.SqlClient.SqlParameter parameter in parameters)
@@ -151,6 +155,8 @@ namespace Mailing
             this.dr.Close();
             this.dr.Dispose();
             this.Clean();
+            if (this.fastMode)
+                this.Close();
             return res;
         }
         /************************
@@ -210,8 +216,8 @@ namespace Mailing
         public ActiveRecord Get(int pi, int pf)
         {
             if (this.fastMode)
-                this.Open();
-            if (this.gpQuery.Length <= 0)
+                this.FastOpen();
+            if (this.obQuery.Length <= 1)
                 throw new Exception("This method should be accompanied by an order by");
             this.query.Replace("{ROW_NUMBER}", "ROW_NUMBER() OVER (" + this.obQuery.ToString() + ") row,");
             this.query.Replace("{P_START}", "SELECT * FROM (");
@@ -231,8 +237,8 @@ namespace Mailing
         public ActiveRecord Get(string table, int pi, int pf)
         {
             if (this.fastMode)
-                this.Open();
-            if (this.gpQuery.Length <= 0)
+                this.FastOpen();
+            if (this.obQuery.Length <= 1)
                 throw new Exception("This method should be accompanied by an order by");
             this.query.Append("SELECT * FROM (");
             this.query.Append("SELECT *,ROW_NUMBER() OVER (" + obQuery.ToString() + ") row FROM " + table + whQuery.ToString() + " " + gpQuery.ToString());
@@ -402,8 +408,9 @@ namespace Mailing
                 dCmd.ExecuteNonQuery();
                 values.Clear();
                 fields.Clear();
-                this.Clean();
+                this.query = new StringBuilder();
             }
+            this.Clean();
             if (this.fastMode)
                 this.Close();
         }
@@ -738,7 +745,7 @@ namespace Mailing
         {
             column = (column.Contains("=") || column.Contains("<>") || column.Contains("!=")
             || column.Contains(">") || column.Contains("<") || column.Contains(">=")) ? column : column + "=";
-            this.whQuery.Append(((this.whQuery.Length > 1) ? " AND " : " WHERE ") + column + value);
+            this.whQuery.Append(((this.whQuery.Length > 1) ? " AND " : " WHERE ") + column + value.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
 
         public void Where(string column, Int32 value)
@@ -778,7 +785,7 @@ namespace Mailing
         {
             column = (column.Contains("=") || column.Contains("<>") || column.Contains("!=")
             || column.Contains(">") || column.Contains("<") || column.Contains(">=")) ? column : column + "=";
-            this.whQuery.Append(((this.whQuery.Length > 1) ? " OR " : " WHERE ") + column + value);
+            this.whQuery.Append(((this.whQuery.Length > 1) ? " OR " : " WHERE ") + column + value.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
 
         public void WhereOR(string column, Int32 value)
@@ -820,7 +827,7 @@ namespace Mailing
             string name = "wh" + (whColumns.Count + 1);
             this.whQuery.Append(((this.whQuery.Length > 1) ? " OR " : " WHERE ") + column + " LIKE @" + name);
             this.whColumns.Add(name);
-            this.whValues.Add(value);
+            this.whValues.Add("%" + value + "%");
         }
 
         public void LikeOR(string column, string value, string type)
@@ -835,10 +842,11 @@ namespace Mailing
 
         public void In(string column, params string[] values)
         {
-            string name = "wh" + (whColumns.Count + 1);
-            this.whQuery.Append(((this.whQuery.Length > 1) ? " AND " : " WHERE ") + column + " IN (@" + name + ")");
-            this.whColumns.Add(name);
-            this.whValues.Add(string.Join(",", values));
+            string name = "wh" + (whColumns.Count + 1) + "_";
+            List<string> names = Enumerable.Range(0, values.Length).Select(i => name + i).ToList();
+            this.whQuery.Append(((this.whQuery.Length > 1) ? " AND " : " WHERE ") + column + " IN (@" + string.Join(",@", names) + ")");
+            this.whColumns.AddRange(names);
+            this.whValues.AddRange(values);
         }
 
         public void In(string column, params Int32[] values)
@@ -848,15 +856,16 @@ namespace Mailing
 
         public void In(string column, params double[] values)
         {
-            this.whQuery.Append(((this.whQuery.Length > 1) ? " AND " : " WHERE ") + column + " IN (" + string.Join<double>(",", values) + ")");
+            this.whQuery.Append(((this.whQuery.Length > 1) ? " AND " : " WHERE ") + column + " IN (" + string.Join(",", values.Select(value => value.ToString(System.Globalization.CultureInfo.InvariantCulture))) + ")");
         }
 
         public void NotIn(string column, params string[] values)
         {
-            string name = "wh" + (whColumns.Count + 1);
-            this.whQuery.Append(((this.whQuery.Length > 1) ? " AND " : " WHERE ") + column + " NOT IN (@" + name + ")");
-            this.whColumns.Add(name);
-            this.whValues.Add(string.Join(",", values));
+            string name = "wh" + (whColumns.Count + 1) + "_";
+            List<string> names = Enumerable.Range(0, values.Length).Select(i => name + i).ToList();
+            this.whQuery.Append(((this.whQuery.Length > 1) ? " AND " : " WHERE ") + column + " NOT IN (@" + string.Join(",@", names) + ")");
+            this.whColumns.AddRange(names);
+            this.whValues.AddRange(values);
         }
 
         public void NotIn(string column, params Int32[] values)
@@ -866,7 +875,7 @@ namespace Mailing
 
         public void NotIn(string column, params double[] values)
         {
-            this.whQuery.Append(((this.whQuery.Length > 1) ? " AND " : " WHERE ") + column + " NOT IN (" + string.Join<double>(",", values) + ")");
+            this.whQuery.Append(((this.whQuery.Length > 1) ? " AND " : " WHERE ") + column + " NOT IN (" + string.Join(",", values.Select(value => value.ToString(System.Globalization.CultureInfo.InvariantCulture))) + ")");
         }
 
         public void OrderByRandom()

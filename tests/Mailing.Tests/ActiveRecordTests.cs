@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
@@ -33,7 +34,7 @@ namespace Mailing.Tests
             ar.Where("r.ordrejour is null");
             ar.OrderBy("e.mat");
             Assert.Equal(new[] { "E2", "M1" }, Mats(ar.Get().ToList<Employe>()));
-            ar.NotIn("mat", "E3");
+            ar.NotIn("mat", "E3", "E1");
             ar.Where("sexe", 1);
             ar.WhereOR("mat", "M1");
             ar.OrderBy("mat");
@@ -42,6 +43,9 @@ namespace Mailing.Tests
             ar.LikeOR("nompre", "Luc", "begin");
             ar.OrderByRandom();
             Assert.Equal(4, ar.Get("employe").ToList<Employe>().Count);
+            ar.In("mat", "E1", "M1");
+            ar.OrderBy("mat");
+            Assert.Equal(new[] { "E1", "M1" }, Mats(ar.Get("employe").ToList<Employe>()));
             ar.Select("sexe, count(*) n").From("employe");
             ar.GroupBy("sexe");
             ar.OrderBy("sexe");
@@ -80,21 +84,22 @@ namespace Mailing.Tests
             var ar = Staff();
             ar.Add("tab_enquete_sent", new Enquete { email = "a@client.example", sujet = "A" });
             int first = ar.last_id;
-            ar.Add("tab_enquete_sent", new List<Enquete> { new Enquete { email = "b@client.example", sujet = "B" }, new Enquete { email = "c@client.example" } });
+            ar.NotFields("sujet");
+            ar.Add("tab_enquete_sent", new List<Enquete> { new Enquete { email = "b@client.example", sujet = "B" }, new Enquete { email = "c@client.example", sujet = "C" } });
             ar.NotFields("sujet");
             ar.AddByParameters("tab_enquete_sent", new SqlParameter("email", "d@client.example"), new SqlParameter("sujet", "D"));
             Assert.Equal(first + 3, ar.last_id);
             ar.Where("id", first);
             ar.NotFields("email");
             ar.Update("tab_enquete_sent", new Enquete { email = "x@client.example", sujet = "A2", result = true });
+            ar.Where("id", first + 3);
+            ar.UpdateByParameters("tab_enquete_sent", new SqlParameter("sujet", "D2"));
             ar.Where("id", first + 1);
-            ar.UpdateByParameters("tab_enquete_sent", new SqlParameter("sujet", "B2"));
-            ar.Where("id", first + 2);
             Assert.True(ar.Delete("tab_enquete_sent"));
-            ar.Where("id", first + 2);
+            ar.Where("id", first + 1);
             Assert.False(ar.Delete("tab_enquete_sent"));
-            Assert.Equal(new object[] { "a@client.example A2 True", "b@client.example B2 False", "d@client.example D False" },
-                Support.Sql("maildb", "select email + ' ' + sujet + ' ' + (case when result = 1 then 'True' else 'False' end) from tab_enquete_sent order by id"));
+            Assert.Equal(new object[] { "a@client.example A2 True", "c@client.example - False", "d@client.example D2 False" },
+                Support.Sql("maildb", "select email + ' ' + isnull(sujet, '-') + ' ' + (case when result = 1 then 'True' else 'False' end) from tab_enquete_sent order by id"));
         }
 
         [Fact]
@@ -112,16 +117,31 @@ namespace Mailing.Tests
             Assert.Equal("Marie Org", ar.Scalar("employe", "nompre"));
             ar.Where("mat", "nobody");
             Assert.Equal("", ar.Scalar("employe", "nompre"));
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("fr-FR");
+            try
+            {
+                ar.Where("sexe <", 0.5);
+                Assert.Equal(2, ar.Count("employe"));
+            }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
         }
 
         [Fact]
         public void Query_procedure_and_function()
         {
             var ar = Staff();
+            // In fast mode each call closes the connection when its result is read: a closed
+            // connection takes no transaction.
             Assert.Equal("Marie Org", ar.Query("select nompre from employe where mat = @mat", new SqlParameter("@mat", "M1")).ToSingle());
+            Assert.Throws<InvalidOperationException>(() => ar.BeginTransaction());
             ar.Query("CREATE FUNCTION dbo.twice(@x int) RETURNS int AS BEGIN RETURN @x * 2 END");
+            ar.Query("CREATE FUNCTION dbo.answer() RETURNS int AS BEGIN RETURN 42 END");
             Assert.Equal(42, ar.Function("twice", new SqlParameter("x", 21)));
+            Assert.Throws<InvalidOperationException>(() => ar.BeginTransaction());
+            Assert.Equal(42, ar.Function("answer"));
             Assert.Equal("logo.png", ar.Procedure("usp_get_logo").ToSingle());
+            Assert.Throws<InvalidOperationException>(() => ar.BeginTransaction());
             ar.Close();
         }
 
