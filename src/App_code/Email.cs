@@ -463,7 +463,7 @@ namespace Mailing.App_code
             // Each queued row is read by position: 0 id, 1 recipients, 2 subject, 3 body, 5
             // reply-to, 6 attachment data, 7 attachment name.
             DataTable listOfEmails = Database.GetEmailstosend(iconnect);
-            string udspname = "";
+            string storedAttachmentName = "";
             string replayto = "";
             //*********************************
             if (listOfEmails != null && listOfEmails.Rows.Count > 0)
@@ -485,10 +485,10 @@ namespace Mailing.App_code
                             replayto = row[5].ToString();
                         string Attachedfile = "";
                         if (listOfEmails.Columns.Count > 7)
-                            udspname = row[7].ToString();
+                            storedAttachmentName = row[7].ToString();
                         // Only the file-name part is kept, so a stored path cannot point outside
                         // the working directory.
-                        string attachmentName = string.IsNullOrEmpty(udspname) ? "" : Path.GetFileName(udspname);
+                        string attachmentName = string.IsNullOrEmpty(storedAttachmentName) ? "" : Path.GetFileName(storedAttachmentName);
                         if (!string.IsNullOrEmpty(attachmentName))
                         {
                             string attachmentPath = Path.Combine(Directory.GetCurrentDirectory(), attachmentName);
@@ -553,12 +553,11 @@ namespace Mailing.App_code
                     string Subject = row[2].ToString(); //subject
                     string Body = row[3].ToString(); //body body
                     // A GUID file name keeps each invitation's .ics separate within the batch.
-                    string bytearray = Directory.GetCurrentDirectory() + "\\invitations\\" + Guid.NewGuid().ToString() + ".ics";
+                    string Attachedfile = Directory.GetCurrentDirectory() + "\\invitations\\" + Guid.NewGuid().ToString() + ".ics";
                     // The calendar text is written as a single line with a line ending added. Any
                     // line breaks it already has are kept.
                     string[] ics = new string[] { row[4].ToString() };//RDV
-                    File.WriteAllLines(bytearray, ics);
-                    string Attachedfile = bytearray; 
+                    File.WriteAllLines(Attachedfile, ics);
                     //*******************************
                     //sending email to the SMTP server
                     //*******************************
