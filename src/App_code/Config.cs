@@ -87,7 +87,7 @@ public class Config {
                     return row[column].ToString();
 
                 } else {
-                    log.Error("Fichier Xml des comptes Emails non trouvé dans le chemin suivant: " + System.IO.Directory.GetCurrentDirectory() + "/App_Data/EmailConfig.xml");
+                    log.Error("Fichier Xml des comptes Emails non trouvé dans le chemin suivant: " + EmailsXmlFile());
                     return null;
                 }
 
@@ -122,7 +122,7 @@ public class Config {
 
                 // The logged path is always the default e-mail file, even when a different path
                 // was passed in.
-                log.Error("Fichier Xml des comptes Emails non trouvé dans le chemin suivant: " + System.IO.Directory.GetCurrentDirectory() + "/App_Data/EmailConfig.xml");
+                log.Error("Fichier Xml des comptes Emails non trouvé dans le chemin suivant: " + EmailsXmlFile());
                 return null;
 
             }

@@ -25,7 +25,7 @@ namespace Mailing.App_code
         {
             // Everything below runs only when the account file exists under the working directory
             // and holds at least one account, so the process must start with App_Data beside it.
-            bool isXmlFile = File.Exists(Directory.GetCurrentDirectory() + "/App_Data/EmailConfig.xml");
+            bool isXmlFile = File.Exists(Config.EmailsXmlFile());
             //*********************************************************************
             //send mails from Qualipro Cloud Databases
             //*********************************************************************
@@ -74,13 +74,13 @@ namespace Mailing.App_code
                     }
                 }
             }  //Xml
-            else if (File.Exists(Directory.GetCurrentDirectory() + "/App_Data/EmailConfig.xml"))
+            else if (isXmlFile)
             {
-                log.Error(string.Format("Désolé je ne peux rien envoyer car le Fichier Xml {0} ne contient pas de comptes Emails.", Directory.GetCurrentDirectory() + "/App_Data/EmailConfig.xml"));
+                log.Error(string.Format("Désolé je ne peux rien envoyer car le Fichier Xml {0} ne contient pas de comptes Emails.", Config.EmailsXmlFile()));
             }
             else //email File not found
             {
-                log.Error(string.Format("Désolé je ne peux rien envoyer car le Fichier Xml {0} est non trouvé ou bien les paramètres sont incomplets.", Directory.GetCurrentDirectory() + "/App_Data/EmailConfig.xml"));
+                log.Error(string.Format("Désolé je ne peux rien envoyer car le Fichier Xml {0} est non trouvé ou bien les paramètres sont incomplets.", Config.EmailsXmlFile()));
             }
 
             // This is logged on every pass, whichever branch ran, so the log shows the run ended.
@@ -675,7 +675,7 @@ namespace Mailing.App_code
                     //*******************************
                     //sending email to the SMTP server
                     //*******************************
-                    string r = SendingEmail(Toemail, Subject, Body,"", iconnect, Withemb, "", ConfigurationManager.ConnectionStrings[iconnect].Name.ToUpper());
+                    SendingEmail(Toemail, Subject, Body,"", iconnect, Withemb, "", ConfigurationManager.ConnectionStrings[iconnect].Name.ToUpper());
                 }
             }
             else
@@ -710,7 +710,7 @@ namespace Mailing.App_code
                     //*******************************
                     //sending email to the SMTP server
                     //*******************************
-                    string r = SendingEmail(Toemail, Subject, Body, "", iconnect, Withemb, "", ConfigurationManager.ConnectionStrings[iconnect].Name.ToUpper());
+                    SendingEmail(Toemail, Subject, Body, "", iconnect, Withemb, "", ConfigurationManager.ConnectionStrings[iconnect].Name.ToUpper());
                 }
             }
             else
