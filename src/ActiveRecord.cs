@@ -344,7 +344,7 @@ namespace Mailing
             {
                 dCmd.Parameters.AddWithValue("@" + column, values[fields.IndexOf(column)]);
             }
-            string lastId = (string)dCmd.ExecuteScalar().ToString();
+            string lastId = dCmd.ExecuteScalar().ToString();
             if (lastId != "") { this.last_id = Convert.ToInt32(lastId); } 
             this.Clean();
             if (this.fastMode)
@@ -443,7 +443,7 @@ namespace Mailing
             {
                 dCmd.Parameters.AddWithValue("@" + column, values[fields.IndexOf(column)]);
             }
-            string lastId = (string)dCmd.ExecuteScalar().ToString();
+            string lastId = dCmd.ExecuteScalar().ToString();
             if (lastId != "") { this.last_id = Convert.ToInt32(lastId); }
             this.Clean();
             if (this.fastMode)

@@ -13,9 +13,7 @@ namespace Mailing.App_code {
         public static int DBnumber() {
             try {
                 if (System.IO.File.Exists(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile)) {
-                    int rt = 0;
-                    rt = (int)ConfigurationManager.ConnectionStrings.Count;
-                    return rt;
+                    return ConfigurationManager.ConnectionStrings.Count;
                 }else
                 {
                 log.Error(string.Format("Config File {0} not Found",AppDomain.CurrentDomain.SetupInformation.ConfigurationFile));
@@ -259,7 +257,7 @@ namespace Mailing.App_code {
             // Because & and | are evaluated before && and ||, this reads as (index string not null
             // and not empty) || (Str not empty && named string not empty). With Str empty, the
             // named string is not looked up.
-            if (ConfigurationManager.ConnectionStrings[iconnect].ConnectionString!=null & ConfigurationManager.ConnectionStrings[iconnect].ConnectionString!="" || !string.IsNullOrEmpty(Str) && ConfigurationManager.ConnectionStrings[Str].ConnectionString!="" & ConfigurationManager.ConnectionStrings[Str].ConnectionString!="") {
+            if (ConfigurationManager.ConnectionStrings[iconnect].ConnectionString!=null & ConfigurationManager.ConnectionStrings[iconnect].ConnectionString!="" || !string.IsNullOrEmpty(Str) && ConfigurationManager.ConnectionStrings[Str].ConnectionString!="") {
                 try {
                     SqlConnection connection;
                     if (Str==null | Str=="") {
