@@ -54,8 +54,7 @@ public class Config {
     try {
         if (System.IO.File.Exists(EmailsXmlFile())) {
             DataSet DS = XmlToDataSet(EmailsXmlFile());
-            int returnvalue = 0;
-            returnvalue = DS.Tables.Count;
+            int returnvalue = DS.Tables.Count;
             DS.Dispose();
             return returnvalue;
         } else {

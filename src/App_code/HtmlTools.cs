@@ -91,12 +91,11 @@ namespace Mailing.App_code
         public static AlternateView getEmbeddedImage(string Body, string filePath)
         {
 
-            var string_type = "image/jpeg";
             // The resource is always labelled image/jpeg, whatever the real format of the logo
             // file.
-            LinkedResource inline = new LinkedResource(filePath, string_type);
+            LinkedResource inline = new LinkedResource(filePath, MediaTypeNames.Image.Jpeg);
             inline.ContentId = Guid.NewGuid().ToString();
-            inline.ContentType.MediaType = string_type;
+            inline.ContentType.MediaType = MediaTypeNames.Image.Jpeg;
             inline.TransferEncoding = TransferEncoding.Base64;
             inline.ContentType.Name = inline.ContentId;
             // A new GUID content id links the img tag below to this resource inside one message.

@@ -84,8 +84,7 @@ namespace Mailing.App_code
         {
             // Removes anything from < to the next >, so text like "a < b" can lose content up to a
             // later >.
-            string Newstring = Regex.Replace(HTMLCode, @"<[^>]*>", String.Empty);
-            return Newstring;
+            return Regex.Replace(HTMLCode, @"<[^>]*>", String.Empty);
         }
     }
 }
