@@ -122,8 +122,7 @@ namespace Mailing.App_code
             Random _random = new Random();
             // The upper bound of Next is exclusive, so any account can be the start, and the
             // rotation in SendingEmail then moves on from that index.
-            int Tindex = _random.Next(0, Config.EmailAccount_Number());
-            return Tindex;
+            return _random.Next(0, Config.EmailAccount_Number());
         }
         //********************************************************************************
         //Method for sending specific email
@@ -551,7 +550,7 @@ namespace Mailing.App_code
                     string Id = row[0].ToString(); //id appointment
                     string Toemail = row[1].ToString(); //to 
                     string Subject = row[2].ToString(); //subject
-                    string Body = row[3].ToString(); //body body
+                    string Body = row[3].ToString(); //body
                     // A GUID file name keeps each invitation's .ics separate within the batch.
                     string Attachedfile = Directory.GetCurrentDirectory() + "\\invitations\\" + Guid.NewGuid().ToString() + ".ics";
                     // The calendar text is written as a single line with a line ending added. Any
